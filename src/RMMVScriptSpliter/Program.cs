@@ -80,20 +80,20 @@ namespace RMMVScriptSpliter
 			}
 		}
 	
-		private static string I(string s)
+		private static string BackupPath(string s)
 		{
 			return Path.Combine(JsDirBackup, s + JsBackupExt);
 		}
 
-		private static string O(string s)
+		private static string ScriptPath(string s)
 		{
 			return Path.Combine(JsDir, s + JsExt);
 		}
 
 		private static void Keep(string file)
 		{
-			var dest = O(file);
-			File.Copy(I(file), dest);
+			var dest = ScriptPath(file);
+			File.Copy(BackupPath(file), dest);
 			files.Add(dest);
 		}
 		
@@ -108,7 +108,7 @@ namespace RMMVScriptSpliter
 
 		private static IEnumerable<string> SplitFile(string filename)
 		{
-			var content = File.ReadAllText(I(filename));
+			var content = File.ReadAllText(BackupPath(filename));
 
 			start = 0;
 			var header = FileHeaderPattern.Match(content);
@@ -126,7 +126,7 @@ namespace RMMVScriptSpliter
 				{
 					Directory.CreateDirectory(Path.Combine(JsDir, filename));
 				}
-				var newFile = O(Path.Combine(filename, name));
+				var newFile = ScriptPath(Path.Combine(filename, name));
 				newFiles.AddLast(newFile);
 				File.WriteAllText(newFile, sectionContent);
 				assert(filename, section);

@@ -112,7 +112,6 @@ namespace RMMVScriptSpliter
 
 			start = 0;
 			var header = FileHeaderPattern.Match(content);
-			var headerText = header.Value;
 			assert(filename, header);
 
 			var sections = SectionPattern.Matches(content);
